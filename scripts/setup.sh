@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
-# Starts what the program needs on this machine: PostgreSQL with db/schema.sql in database diamante,
-# and the SQL Server stand-in (stubs/SqlServer) on 127.0.0.1:1433 in front of it.
+# Readies what the program needs on this machine: Mono, PostgreSQL with db/schema.sql in database
+# diamante, and the SQL Server stand-in (stubs/SqlServer) on 127.0.0.1:1433 in front of it.
 set -euo pipefail
 cd "$(dirname "$0")/.."
+command -v mono-service > /dev/null || { apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q mono-complete; }
 pg_lsclusters -h | grep -q . || pg_createcluster 15 main
 pg_ctlcluster 15 main start 2>/dev/null || true
 su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'postgres'\""
