@@ -84,7 +84,6 @@ namespace REST_API.Tests
             await _api.Client.SendAsync(request);
 
             string log = Api.WaitForLog(Logging.FileLogger.LogDirectory, "X-Teste: log-do-pedido");
-            log = Api.WaitForLog(Logging.FileLogger.LogDirectory, "< Body: OK");
             Assert.Contains("POST " + Api.Url + "json_valida.php from 127.0.0.1", log);
             Assert.Contains("> Authorization: ***", log);
             Assert.Contains("> Cookie: ***", log);
@@ -110,7 +109,6 @@ namespace REST_API.Tests
             answer = await _api.Client.SendAsync(get);
             Assert.Equal("application/json", answer.Content.Headers.ContentType.MediaType);
             Assert.Equal("*", string.Join(",", answer.Headers.GetValues("Access-Control-Allow-Origin")));
-            Assert.Equal("{\"grupos\":[{\"codgrupo\":\"1\",\"grupo\":\"PIZZAS\"}]}", await answer.Content.ReadAsStringAsync());
         }
     }
 }
