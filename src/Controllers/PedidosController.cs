@@ -35,24 +35,28 @@ namespace REST_API.Controllers
             using (var conn = new SqlConnection(ConnStr))
             {
                 conn.Open();
-                foreach (var item in items)
+                using (var tx = conn.BeginTransaction())
                 {
-                    conn.Execute(@"
-                        INSERT INTO comandas (empresa_id, mesa, codproduto, quantidade, preco_venda, n_pessoas, obs, codgarcon, codguia, lugar, lista_pizza)
-                        VALUES (@empresa, @mesa, @codproduto, @quantidade, @preco_venda, @n_pessoas, @obs, @codVendedor, @codGuia, @lugar, @lista_pizza)",
-                        new {
-                            empresa = ConfigXml.IdEmpresa,
-                            mesa = item.mesa ?? "",
-                            codproduto = item.codproduto ?? "",
-                            quantidade = item.quantidade ?? "0",
-                            preco_venda = item.preco_venda ?? "0",
-                            n_pessoas = item.n_pessoas ?? "0",
-                            obs = item.obs ?? "",
-                            codVendedor = item.codVendedor ?? "0",
-                            codGuia = item.codGuia ?? "0",
-                            lugar = item.lugar ?? "0",
-                            lista_pizza = item.lista_pizza ?? ""
-                        });
+                    foreach (var item in items)
+                    {
+                        conn.Execute(@"
+                            INSERT INTO comandas (empresa_id, mesa, codproduto, quantidade, preco_venda, n_pessoas, obs, codgarcon, codguia, lugar, lista_pizza)
+                            VALUES (@empresa, @mesa, @codproduto, @quantidade, @preco_venda, @n_pessoas, @obs, @codVendedor, @codGuia, @lugar, @lista_pizza)",
+                            new {
+                                empresa = ConfigXml.IdEmpresa,
+                                mesa = item.mesa ?? "",
+                                codproduto = item.codproduto ?? "",
+                                quantidade = item.quantidade ?? "0",
+                                preco_venda = item.preco_venda ?? "0",
+                                n_pessoas = item.n_pessoas ?? "0",
+                                obs = item.obs ?? "",
+                                codVendedor = item.codVendedor ?? "0",
+                                codGuia = item.codGuia ?? "0",
+                                lugar = item.lugar ?? "0",
+                                lista_pizza = item.lista_pizza ?? ""
+                            }, tx);
+                    }
+                    tx.Commit();
                 }
             }
 

@@ -50,14 +50,17 @@ namespace REST_API.Logging
 
         private static void StartWorker()
         {
-            if (_running) return;
-            _running = true;
-            _worker = new System.Threading.Thread(WorkerLoop)
+            lock (_writeLock)
             {
-                IsBackground = true,
-                Name = "FileLoggerWorker"
-            };
-            _worker.Start();
+                if (_running) return;
+                _running = true;
+                _worker = new System.Threading.Thread(WorkerLoop)
+                {
+                    IsBackground = true,
+                    Name = "FileLoggerWorker"
+                };
+                _worker.Start();
+            }
         }
 
         private static void WorkerLoop()

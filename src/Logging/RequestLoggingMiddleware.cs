@@ -2,6 +2,7 @@ using Microsoft.Owin;
 using System;
 using System.Configuration;
 using System.IO;
+using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -112,7 +113,7 @@ namespace REST_API.Logging
                 FileLogger.Write(sb.ToString().TrimEnd());
             }
 
-            if (capturedException != null) throw capturedException;
+            if (capturedException != null) ExceptionDispatchInfo.Capture(capturedException).Throw();
         }
 
         /// <summary>

@@ -130,6 +130,8 @@ namespace REST_API.Tests
             Api.Db("DELETE FROM comandas");
             Assert.Equal("VASIO", await _api.Post("json_enviarpedidos_itens.php", "json=", "codVendedor=7"));
             Assert.Equal("VASIO", await _api.Post("json_enviarpedidos_itens.php", "json=[]", "codVendedor=7"));
+            // a batch whose later item fails leaves none of its items behind
+            Assert.Contains("Message", await _api.Post("json_enviarpedidos_itens.php", "codVendedor=7", "json=[{\"mesa\":\"07\",\"codproduto\":\"12\"},{\"mesa\":\"07\",\"quantidade\":\"x\"}]"));
 
             Assert.Equal("OK", await _api.Post("json_enviarpedidos_itens.php", "codVendedor=7", "json=["
                 + "{\"mesa\":\"06\",\"codproduto\":\"10\",\"quantidade\":\"2\",\"preco_venda\":\"45.50\",\"n_pessoas\":\"4\",\"obs\":\"sem cebola\",\"codVendedor\":\"7\",\"codGuia\":\"3\",\"lugar\":\"1\",\"lista_pizza\":\"\"},"
