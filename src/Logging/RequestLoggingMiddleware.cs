@@ -22,7 +22,7 @@ namespace REST_API.Logging
     {
         public RequestLoggingMiddleware(OwinMiddleware next) : base(next) { }
 
-        private static readonly int MaxBodyBytes = ReadMaxBodyBytes();
+        private static readonly int MaxBodyChars = ReadMaxBodyChars();
         private static readonly bool LogHeaders  = ReadBool("LogHeaders", true);
         private static readonly bool LogBody     = ReadBool("LogBody", true);
 
@@ -56,7 +56,7 @@ namespace REST_API.Logging
             }
             if (LogBody && !string.IsNullOrEmpty(reqBody))
             {
-                sb.AppendFormat("    > Body: {0}", Truncate(reqBody, MaxBodyBytes)).AppendLine();
+                sb.AppendFormat("    > Body: {0}", Truncate(reqBody, MaxBodyChars)).AppendLine();
             }
 
             // Captura o stream de resposta para poder ler depois
@@ -99,7 +99,7 @@ namespace REST_API.Logging
 
                 if (LogBody && !string.IsNullOrEmpty(respBody))
                 {
-                    sb.AppendFormat("    < Body: {0}", Truncate(respBody, MaxBodyBytes)).AppendLine();
+                    sb.AppendFormat("    < Body: {0}", Truncate(respBody, MaxBodyChars)).AppendLine();
                 }
 
                 if (capturedException != null)
@@ -150,7 +150,7 @@ namespace REST_API.Logging
             return s.Substring(0, max) + "... [truncado " + (s.Length - max).ToString() + " chars]";
         }
 
-        private static int ReadMaxBodyBytes()
+        private static int ReadMaxBodyChars()
         {
             int v;
             if (int.TryParse(ConfigurationManager.AppSettings["LogMaxBodyChars"], out v) && v > 0)
