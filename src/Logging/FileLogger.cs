@@ -17,7 +17,7 @@ namespace REST_API.Logging
         private static System.Threading.Thread _worker;
         private static volatile bool _running;
         private static string _logDir;
-        private static string _initError;
+        private static string _lastError;
         private static bool _initialized;
 
         public static string Initialize()
@@ -36,10 +36,10 @@ namespace REST_API.Logging
             }
 
             Directory.CreateDirectory(_logDir);
-            string testfile = GetLogFilePath();
-            if (!File.Exists(testfile))
+            string logFile = GetLogFilePath();
+            if (!File.Exists(logFile))
             {
-                File.AppendAllText(testfile,
+                File.AppendAllText(logFile,
                     $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} === Log iniciado em {_logDir} ==={Environment.NewLine}");
             }
 
@@ -79,7 +79,7 @@ namespace REST_API.Logging
                     }
                     catch (Exception ex)
                     {
-                        _initError = "Erro ao escrever log: " + ex.Message;
+                        _lastError = "Erro ao escrever log: " + ex.Message;
                     }
                 }
             }
@@ -115,7 +115,7 @@ namespace REST_API.Logging
         }
 
         public static string LogDirectory => _logDir;
-        public static string LastError => _initError;
+        public static string LastError => _lastError;
 
         /// <summary>
         /// Para a thread de escrita (flush). Útil antes de fechar a aplicação.
