@@ -98,15 +98,15 @@ namespace REST_API.Config
 
         private static void CriarArquivoPadrao(string caminho, int idEmpresa)
         {
-            using (var doc = new XmlTextWriter(caminho, null))
+            using (var writer = new XmlTextWriter(caminho, null))
             {
-                doc.Formatting = Formatting.Indented;
-                doc.WriteStartDocument();
-                doc.WriteStartElement("Config");
-                doc.WriteElementString("tipo_conexao", "1");
-                doc.WriteElementString("empresa_id", idEmpresa.ToString());
-                doc.WriteEndElement();
-                doc.Close();
+                writer.Formatting = Formatting.Indented;
+                writer.WriteStartDocument();
+                writer.WriteStartElement("Config");
+                writer.WriteElementString("tipo_conexao", "1");
+                writer.WriteElementString("empresa_id", idEmpresa.ToString());
+                writer.WriteEndElement();
+                writer.Close();
             }
         }
     }
