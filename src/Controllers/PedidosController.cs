@@ -23,7 +23,6 @@ namespace REST_API.Controllers
         {
             var content = Request.Content.ReadAsFormDataAsync().Result;
             var json = content["json"] ?? "";
-            var codVendedor = content["codVendedor"];
 
             if (string.IsNullOrEmpty(json))
                 return ResponseMessage(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("VASIO") });
