@@ -67,9 +67,9 @@ namespace REST_API.Controllers
         public IHttpActionResult ImprimirConta()
         {
             var content = Request.Content.ReadAsFormDataAsync().Result;
-            var codVendedor = content["codVendedor"] ?? "";
+            var nomeMesa = content["codVendedor"] ?? "";
 
-            if (string.IsNullOrEmpty(codVendedor))
+            if (string.IsNullOrEmpty(nomeMesa))
                 return ResponseMessage(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("VASIO") });
 
             using (var conn = new SqlConnection(ConnStr))
@@ -77,7 +77,7 @@ namespace REST_API.Controllers
                 conn.Execute(@"
                     INSERT INTO comandas (empresa_id, mesa, codproduto, quantidade, preco_venda, n_pessoas, obs, codgarcon, codguia)
                     VALUES (@empresa, @mesa, 'IMPRIMIR', '0', '0', '0', '', '0', '0')",
-                    new { empresa = ConfigXml.IdEmpresa, mesa = codVendedor });
+                    new { empresa = ConfigXml.IdEmpresa, mesa = nomeMesa });
             }
 
             return ResponseMessage(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("OK") });
@@ -88,9 +88,9 @@ namespace REST_API.Controllers
         public IHttpActionResult ConsultaSaldo()
         {
             var content = Request.Content.ReadAsFormDataAsync().Result;
-            var codVendedor = content["codVendedor"] ?? "";
+            var nomeMesa = content["codVendedor"] ?? "";
 
-            if (string.IsNullOrEmpty(codVendedor))
+            if (string.IsNullOrEmpty(nomeMesa))
                 return ResponseMessage(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("VASIO") });
 
             using (var conn = new SqlConnection(ConnStr))
@@ -101,7 +101,7 @@ namespace REST_API.Controllers
                         status_mesa AS STATUS
                     FROM mesa (NOLOCK)
                     WHERE nome_mesa = @mesa AND empresa_id = @empresa",
-                    new { mesa = codVendedor, empresa = ConfigXml.IdEmpresa });
+                    new { mesa = nomeMesa, empresa = ConfigXml.IdEmpresa });
 
                 if (mesa == null)
                     return ResponseMessage(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("VASIO") });
@@ -112,7 +112,7 @@ namespace REST_API.Controllers
                         quantidade_pessoas AS QTE_PESSOAS
                     FROM conta_mesa (NOLOCK)
                     WHERE nome_mesa = @mesa AND conta_mesa_status = 'N' AND empresa_id = @empresa",
-                    new { mesa = codVendedor, empresa = ConfigXml.IdEmpresa }).ToList();
+                    new { mesa = nomeMesa, empresa = ConfigXml.IdEmpresa }).ToList();
 
                 var saldos = new List<Saldo>();
 
